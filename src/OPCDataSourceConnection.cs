@@ -446,7 +446,7 @@ namespace Syrofen.SCADA.Domain.OPC
             wasOpened = false;
             // Each step ending in failure returns IsOpen instead of false. A connection that is
             // already open can still report true.
-            if (!base.OpenImpl(messageHandler, ref wasOpened))
+            if (!base.OpenImpl(messageHandler, out wasOpened))
             {
                 return this.IsOpen;
             }

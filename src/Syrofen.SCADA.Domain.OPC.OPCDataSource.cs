@@ -4,8 +4,6 @@ using Syrofen.Support.Database;
 using System.Collections.Generic;
 using Syrofen.Support.User;
 using System.Runtime.InteropServices;
-using OpcDaNet.Support;
-using Syrofen.Domain.SCADA;
 using Syrofen.SCADA.Domain.OPC;
 using Syrofen.Support.Support;
 
