@@ -63,14 +63,14 @@ namespace OPCDA.NET
             errors = new int[serverHandles.Length];
             for (int i = 0; i < serverHandles.Length; i++)
             {
-                SimItem item;
-                errors[i] = Find(serverHandles[i], out item);
+                (SimItem Item, int HandleClient) entry;
+                errors[i] = Find(serverHandles[i], out entry);
                 if (HRESULTS.Failed(errors[i]))
                 {
                     returnCode = HRESULTS.S_FALSE;
                     continue;
                 }
-                writes.Add((item, m_items[serverHandles[i]].HandleClient, values[i]));
+                writes.Add((entry.Item, entry.HandleClient, values[i]));
             }
             if (writes.Count > 0)
             {
@@ -119,22 +119,16 @@ namespace OPCDA.NET
         }
 
         /// <summary>
-        /// The simulated item of a server handle of this group.
+        /// The simulated item of a server handle of this group, with the client's handle of it.
         /// </summary>
-        internal int Find(int serverHandle, out SimItem item)
+        internal int Find(int serverHandle, out (SimItem Item, int HandleClient) entry)
         {
-            item = null;
+            entry = default;
             if (!m_server.isConnectedDA)
             {
                 return HRESULTS.E_FAIL;
             }
-            (SimItem Item, int HandleClient) entry;
-            if (!m_items.TryGetValue(serverHandle, out entry))
-            {
-                return HRESULTS.OPC_E_INVALIDHANDLE;
-            }
-            item = entry.Item;
-            return HRESULTS.S_OK;
+            return m_items.TryGetValue(serverHandle, out entry) ? HRESULTS.S_OK : HRESULTS.OPC_E_INVALIDHANDLE;
         }
 
         private int Resolve(OPCItemDef[] items, out OPCItemResult[] results, bool add)

@@ -51,21 +51,21 @@ namespace OPCDA.NET
         /// </summary>
         public int Read(OPCDATASOURCE source, ItemDef item, out OPCItemState state)
         {
-            SimItem simItem;
+            (SimItem Item, int HandleClient) entry;
             state = null;
-            int returnCode = m_group.Find(item.OpcIInfo.HandleServer, out simItem);
+            int returnCode = m_group.Find(item.OpcIInfo.HandleServer, out entry);
             if (HRESULTS.Succeeded(returnCode))
             {
-                state = simItem.Read();
+                state = entry.Item.Read();
             }
             return returnCode;
         }
 
         public int Write(ItemDef item, object value)
         {
-            SimItem simItem;
-            int returnCode = m_group.Find(item.OpcIInfo.HandleServer, out simItem);
-            return HRESULTS.Succeeded(returnCode) ? simItem.Write(value) : returnCode;
+            (SimItem Item, int HandleClient) entry;
+            int returnCode = m_group.Find(item.OpcIInfo.HandleServer, out entry);
+            return HRESULTS.Succeeded(returnCode) ? entry.Item.Write(value) : returnCode;
         }
     }
 
