@@ -148,7 +148,7 @@ namespace Syrofen.SCADA.Domain.OPC
             for (int i = 0; i < signalNames.Length; i++)
             {
                 //Can't be sure of the access path.
-                tags[i] = new OPCItemDef(signalNames[i], true, 0, signalVarTypes[i]);
+                tags[i] = new OPCItemDef(signalNames[i], true, i, signalVarTypes[i]);
             }
             //Set the active state to false before adding the items
             OpcGroup.Active = false;
@@ -160,11 +160,11 @@ namespace Syrofen.SCADA.Domain.OPC
                 returnCode = OpcGroup.AddItems(tags, out arrValidations);
                 if (HRESULTS.Failed(returnCode))
                 {
-                    // Reports each rejected tag by its item ID, then gives up on the whole batch.
-                    // No items are written.
-                    for (int i = 0; i < arrValidations.Length; i++)
+                    // Reports each rejected tag by its item ID (every tag when the server gives no
+                    // per-item results), then gives up on the whole batch. No items are written.
+                    for (int i = 0; i < tags.Length; i++)
                     {
-                        if (arrValidations[i].Error != 0)
+                        if (arrValidations == null || arrValidations[i].Error != 0)
                         {
                             string message = TextManager.Current["OPCErrorOnAddingSignalToOpcGroup", tags[i].ItemID];
                             HandleError(GetErrorDescription(returnCode) + message, null);
@@ -195,9 +195,11 @@ namespace Syrofen.SCADA.Domain.OPC
             if (HRESULTS.Failed(returnCode))
             {
                 // The message key names removal even though this failure comes from the write
-                // step. It is formatted with the signal count rather than a tag.
+                // step. It is formatted with the signal count rather than a tag. The added items are
+                // removed again so that they do not pile up in the group.
                 string message = TextManager.Current["OPCErrorOnRemovingSignalFromOpcGroup", signalNames.Length.ToString()];
                 HandleError(GetErrorDescription(returnCode) + message, null);
+                OpcGroup.RemoveItems(serverItemHandles, out _);
                 return false;
             }
             int[] arrErrors = new int[serverItemHandles.Length];

@@ -66,12 +66,11 @@ namespace Syrofen.SCADA.Domain.OPC
 			else
 			{
                 var message = TextManager.Current["OPCConnectionWithoutAsyncWriting"];
-                // After reporting the error, the check still returns true with an empty index
-                // array, so callers see every signal as valid when the connection cannot write in
-                // the background.
+                // After reporting the error, the check returns false with every index invalid,
+                // as the connection cannot write in the background.
                 HandleError("OPC Connection doesn't support async writing");
-				invalidSignalIndices = new int[0];
-				return true;
+				invalidSignalIndices = Enumerable.Range(0, signalNames.Length).ToArray();
+				return false;
 			}
 		}		
 				

@@ -33,7 +33,7 @@ namespace Syrofen.SCADA.Domain.OPC.Tests
         }
 
         [Fact]
-        public void CheckSignalsTakesEverySignalAsInvalidWhenTheServerGivesNoResults()
+        public void BatchCallsTakeEverySignalAsFailedWhenTheServerGivesNoResults()
         {
             OPCDataSource source = OpenedAsync(Sim.RemoteServer);
             ((OPCDataSourceConnection)source.Connection).OPCServer.Disconnect();
@@ -43,6 +43,9 @@ namespace Syrofen.SCADA.Domain.OPC.Tests
                 Assert.False(source.CheckSignals(new[] { "Line.Speed", "Line.Running" }, s_types.Take(2).ToArray(), out invalid));
                 Assert.Equal(new[] { 0, 1 }, invalid);
                 Assert.Contains(TextManager.Current["OPCValidItemsProducedNullResult", Sim.RemoteServer], log.Text);
+
+                Assert.False(source.WriteSignalsAsync(new[] { "Line.Speed", "Line.Running" }, s_types.Take(2).ToArray(), new object[] { "1", "true" }));
+                Assert.Contains(Sim.Describe(HRESULTS.E_FAIL) + TextManager.Current["OPCErrorOnAddingSignalToOpcGroup", "Line.Running"], log.Text);
             }
         }
 
@@ -74,8 +77,8 @@ namespace Syrofen.SCADA.Domain.OPC.Tests
             using (var log = new LogCapture())
             {
                 int[] invalid;
-                Assert.True(source.CheckSignals(new[] { "Bogus" }, s_types.Take(1).ToArray(), out invalid));
-                Assert.Empty(invalid);
+                Assert.False(source.CheckSignals(new[] { "Line.Speed", "Bogus" }, s_types.Take(2).ToArray(), out invalid));
+                Assert.Equal(new[] { 0, 1 }, invalid);
                 Assert.False(source.WriteSignalsAsync(new[] { "Line.Speed" }, s_types.Take(1).ToArray(), new object[] { "9" }));
                 Assert.Contains("OPC Connection doesn't support async writing", log.Text);
             }
