@@ -288,8 +288,7 @@ namespace Syrofen.SCADA.Domain.OPC
                 // The group name is blank, and it is active with the connection's update rate and
                 // client handle 1.
                 m_opcGroup = OPCServer.AddGroup("", true, OPCUpdateRate, clientHandle);//if true, attempt to start by default. 
-                WriteCompleteEventHandler WriteCompleteDelegate = new WriteCompleteEventHandler(WriteCompleteHandler);
-                OpcGroup.WriteCompleted += new WriteCompleteEventHandler(WriteCompleteDelegate);
+                OpcGroup.WriteCompleted += new WriteCompleteEventHandler(WriteCompleteHandler);
                 // Registers the data callback. Without it, WriteCompleted is never raised for
                 // async writes.
                 OpcGroup.AdviseIOPCDataCallback();
